@@ -20,6 +20,7 @@ namespace ApexSerialEcr
         public StandInTerminal Terminal;
         public StandInTerminal DccTerminal;
         private List<Process> cables = new List<Process>();
+        private List<string> links = new List<string>();
 
         public TerminalFixture()
         {
@@ -32,6 +33,10 @@ namespace ApexSerialEcr
         private string Cable(string port)
         {
             string end = Path.Combine(Path.GetTempPath(), "ApexSerialEcr.Tests" + Path.GetFileName(port));
+            // A killed socat leaves its links behind; one that points at a reused pty would look ready.
+            links.AddRange(new[] { port, end });
+            File.Delete(port);
+            File.Delete(end);
             cables.Add(Process.Start("socat", "pty,raw,echo=0,link=" + port + " pty,raw,echo=0,link=" + end));
             for (int i = 0; i < 50 && !File.Exists(end); i++)
                 Thread.Sleep(100);
@@ -44,6 +49,8 @@ namespace ApexSerialEcr
             DccTerminal.Stop();
             foreach (Process cable in cables)
                 cable.Kill();
+            foreach (string link in links)
+                File.Delete(link);
         }
     }
 

@@ -14,22 +14,22 @@ namespace ApexSerialEcr
 {
     public class StandInTerminal
     {
-        public string Tid = "12345678";
-        public string Mid = "000000012345";
-        public string Key = "0123456789ABCDEF";
-        public string Serial = "SI-0001";
-        public decimal DiscountPercent = 10;
+        public string Tid { get; set; } = "12345678";
+        public string Mid { get; set; } = "000000012345";
+        public string Key { get; set; } = "0123456789ABCDEF";
+        public string Serial { get; set; } = "SI-0001";
+        public decimal DiscountPercent { get; set; } = 10;
 
         // The card in the reader, by default a chip card (slot 3 or 4) in the terminal's own currency.
-        public string Pan = "4761739001010119";
-        public string IssuerName = "VISA";
-        public string ClientName = "TEST CARDHOLDER";
-        public int CardSlot = 3;
-        public string CardCurrency = "AED";
-        public decimal CardRate = 1;
-        public decimal Markup = 3;
-        public string Aid = "A0000000031010";
-        public string AppName = "VISA CREDIT";
+        public string Pan { get; set; } = "4761739001010119";
+        public string IssuerName { get; set; } = "VISA";
+        public string ClientName { get; set; } = "TEST CARDHOLDER";
+        public int CardSlot { get; set; } = 3;
+        public string CardCurrency { get; set; } = "AED";
+        public decimal CardRate { get; set; } = 1;
+        public decimal Markup { get; set; } = 3;
+        public string Aid { get; set; } = "A0000000031010";
+        public string AppName { get; set; } = "VISA CREDIT";
 
         private SerialPort port;
         private Thread worker;

@@ -11,7 +11,7 @@ mkdir -p "$run"
 gcc -shared -fPIC -o modemshim.so modemshim.c -ldl
 dotnet build -nologo -v q EcrTerminal/EcrTerminal.csproj > "$run/build.log"
 rm -f "$port" "$run/terminal"
-socat pty,raw,echo=0,link="$port" pty,raw,echo=0,link="$run/terminal" & echo $! > "$run/socat.pid"
+socat pty,raw,echo=0,link="$port" pty,raw,echo=0,link="$run/terminal" > "$run/socat.log" 2>&1 & echo $! > "$run/socat.pid"
 for i in $(seq 50); do [ -e "$run/terminal" ] && break; sleep 0.1; done
 LD_PRELOAD="$PWD/modemshim.so" mono EcrTerminal/bin/Debug/net48/EcrTerminal.exe "$run/terminal" "$@" > "$run/terminal.log" 2>&1 &
 echo $! > "$run/terminal.pid"

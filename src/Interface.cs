@@ -177,7 +177,8 @@ namespace ApexSerialEcr
         {
             InitSerialComPort();
             // SystemEvents holds this handler, so the instance stays reachable until the handler
-            // is removed.
+            // is removed. close() removes it and open() adds it again, so once an operation has
+            // closed its port the instance is no longer held.
             Microsoft.Win32.SystemEvents.PowerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
         }
         public void SetEcrConfig(EcrConfig ecrConfig)
@@ -410,6 +411,7 @@ namespace ApexSerialEcr
                     SendDebugTrace("SerialComPort.Open(" + SerialComPort.PortName + ")");
 
                     SerialComPort.Open();
+                    Microsoft.Win32.SystemEvents.PowerModeChanged += new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
                     // Bytes left over from an earlier exchange are dropped so they cannot be taken
                     // for this exchange's ACK.
                     SerialComPort.DiscardOutBuffer();
@@ -447,6 +449,7 @@ namespace ApexSerialEcr
         private bool close()
         {
             SendDebugTrace("ECR Close: isOpen=" + isOpened());
+            Microsoft.Win32.SystemEvents.PowerModeChanged -= new Microsoft.Win32.PowerModeChangedEventHandler(SystemEvents_PowerModeChanged);
 
             if (SerialComPort == null)
             {
@@ -515,9 +518,9 @@ namespace ApexSerialEcr
             {
                 SendDebugTrace("PowerModeChanged(): PowerMode =" + e.Mode);
 
-                // Every power mode other than Resume closes the port. Nothing reopens it here; the
-                // next operation opens it again.
-                if (e.Mode != Microsoft.Win32.PowerModes.Resume)
+                // Only a suspend closes the port; a status change (battery or charger) leaves an
+                // operation running. Nothing reopens it here; the next operation opens it again.
+                if (e.Mode == Microsoft.Win32.PowerModes.Suspend)
                     close();
             }
             catch (Exception x)
@@ -696,8 +699,8 @@ namespace ApexSerialEcr
                     SendDebugTrace("POS-->ECR (ACK): " + hexString);
                     blnWaitAck = false;
                     // The ACK byte is removed. If a response came in the same read, it is shifted
-                    // to the start of the buffer, and posLen > 0 below skips the wait for a
-                    // response.
+                    // to the start of the buffer; a whole frame there skips the wait for a
+                    // response, and a partial one is read on below.
                     posLen--;
                     if (posLen > 0)
                     {
@@ -754,20 +757,22 @@ namespace ApexSerialEcr
                 int respTimeoutMs;
                 DateTime now;
 
-                // posLen is nonzero here only when the response arrived together with the ACK.
-                if (posLen == 0)
+                // posLen is nonzero here only when the response arrived together with the ACK. A
+                // frame that does not end there (ETX second to last) is read on in the same buffer.
+                if (posLen < 2 || buffer[posLen - 2] != 0x03)
                 {
                     // Wait for response
                     SendDebugTrace("POS-->ECR      : Waiting Response...");
 
-                    buffer = new byte[1024 * 10];
+                    if (posLen == 0)
+                        buffer = new byte[1024 * 10];
 
                     start = DateTime.Now;
                     // Unlike the ACK phase, the response wait uses the caller's timeoutMS.
                     respTimeoutMs = timeoutMS;
                     int loop = 0;
 
-                    posOffset = 0;
+                    posOffset = posLen;
                     while (true) //Loop breakup on READ-ACK or Timeout
                     {
                         posLen = 0;
@@ -787,9 +792,11 @@ namespace ApexSerialEcr
                         {
                             loop++;
 
-                            // After ten reads with data the buffer is taken as complete. While
-                            // nothing arrives, only the overall timeout ends the loop.
-                            if (loop >= 10)
+                            // After ten reads with data the buffer is taken as complete at the
+                            // first read that brings nothing more, so a long response on a slow
+                            // line is read to its end. While nothing arrives, only the overall
+                            // timeout ends the loop.
+                            if (loop >= 10 && posLen == 0)
                             {
                                 posLen = posOffset;
                                 break;
@@ -810,11 +817,11 @@ namespace ApexSerialEcr
                         Thread.Sleep(50);
                     } //while(true)
 
-                    // Anything that arrives after the tenth read with data is discarded here.
+                    // Anything that arrives after the buffer was taken as complete is discarded here.
                     SerialComPort.DiscardOutBuffer();
                     SerialComPort.DiscardInBuffer();
 
-                } //if (posLen == 0)
+                } //if (posLen < 2 || buffer[posLen - 2] != 0x03)
 
                 if (posLen > 0)
                 {
@@ -830,10 +837,9 @@ namespace ApexSerialEcr
                             //buffer might contain St050 message + response message which must be combined. might also comtain multiple 0x02 & 0x03
                             string rsp = hexString;
                             List<string> lsMsgValue = new List<string>();
-                            // "02010" matches an STX followed by protocol 0x01 and a 0 as the
-                            // first hex digit of the length. Several frames can be stacked in one
-                            // read.
-                            while (rsp.Contains("02010"))
+                            // An STX followed by this interface's protocol byte, whatever the
+                            // length. Several frames can be stacked in one read.
+                            while (rsp.Contains("02" + gInterfaceProtocol.ToString("X2")))
                             {
                                 // Each frame is cut just after "7D03", the '}' that ends the JSON
                                 // plus ETX, and +6 also takes in the two LRC characters. If "7D03"
@@ -948,18 +954,22 @@ namespace ApexSerialEcr
             catch (TimeoutException) 
             {
                 SendDebugTrace("POS-->ECR (RSP): Timeout waiting for response");
+                setLastError("Timeout waiting for response");
             }
             catch (UnauthorizedAccessException) 
             {
                 SendDebugTrace("POS-->ECR (RSP): Unauthorized Access Exception");
+                setLastError("Unauthorized Access Exception waiting for response");
             }
             catch (InvalidOperationException) 
             {
                 SendDebugTrace("POS-->ECR (RSP): Invalid Operation Exception");
+                setLastError("Invalid Operation Exception waiting for response");
             }
             catch (Exception x) 
             {
                 SendDebugTrace("POS-->ECR (RSP): " + x.Message);
+                setLastError("Response Exception: " + x.Message);
             }
             finally
             {

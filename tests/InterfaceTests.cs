@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
+using Microsoft.Win32;
 using Xunit;
 
 namespace ApexSerialEcr
@@ -57,6 +60,14 @@ namespace ApexSerialEcr
         }
 
         [Fact]
+        public void PingInAnotherProtocolIsApproved()
+        {
+            Interface ecr = new Interface(0x02, new ComPortSettings { ComPortName = TerminalFixture.Port }, Config(), new PrinterConfig());
+
+            Assert.True(ecr.Ping(10 * 1000).isApproved);
+        }
+
+        [Fact]
         public void SaleIsApprovedAndPrintsItsReceipt()
         {
             Interface.EcrRsp_Sale rsp = Ecr().Sale("12.5", "REF-S", "1");
@@ -75,6 +86,31 @@ namespace ApexSerialEcr
             Assert.Contains(lines, line => line.StartsWith("TVR:") && line.EndsWith(fixture.Terminal.AppName));
             Assert.Contains(lines, line => line.StartsWith("TOTAL:") && line.EndsWith("12.500"));
             Assert.Contains(lines, line => line.EndsWith("INVOICE:" + rsp.invoice));
+        }
+
+        [Fact]
+        public void ASaleOnASlowLineIsReadToTheEndOfItsResponse()
+        {
+            fixture.Terminal.LineBaud = 1200;
+            try
+            {
+                Assert.True(Ecr().Sale("12.5", "REF-B", "11").isApproved);
+            }
+            finally
+            {
+                fixture.Terminal.LineBaud = 0;
+            }
+        }
+
+        [Fact]
+        public void APowerStatusChangeDuringASaleLeavesItsPortOpen()
+        {
+            Interface ecr = Ecr();
+            MethodInfo powerModeChanged = typeof(Interface).GetMethod("SystemEvents_PowerModeChanged", BindingFlags.NonPublic | BindingFlags.Instance);
+            PowerModeChangedEventArgs statusChange = new PowerModeChangedEventArgs(PowerModes.StatusChange);
+
+            using (new Timer(_ => powerModeChanged.Invoke(ecr, new object[] { null, statusChange }), null, 1000, Timeout.Infinite))
+                Assert.True(ecr.Sale("4", "REF-P", "12").isApproved);
         }
 
         [Fact]

@@ -19,6 +19,8 @@ namespace ApexSerialEcr
         public string Key { get; set; } = "0123456789ABCDEF";
         public string Serial { get; set; } = "SI-0001";
         public decimal DiscountPercent { get; set; } = 10;
+        // The speed of the serial line it sends over, in bits per second; 0 sends each frame at once.
+        public int LineBaud { get; set; } = 0;
 
         // The card in the reader, by default a chip card (slot 3 or 4) in the terminal's own currency.
         public string Pan { get; set; } = "4761739001010119";
@@ -38,6 +40,8 @@ namespace ApexSerialEcr
         private int batchNum = 1;
         private List<JObject> batch = new List<JObject>();
         private JObject last = null;
+        // It answers in the protocol of the request.
+        private byte protocol = 0x01;
 
         public StandInTerminal(string portName)
         {
@@ -82,6 +86,7 @@ namespace ApexSerialEcr
         {
             byte[] head = ReadBytes(3);
             byte[] body = ReadBytes(head[1] * 256 + head[2] + 2);
+            protocol = head[0];
             byte lrc = (byte)(head[0] ^ head[1] ^ head[2]);
             for (int i = 0; i < body.Length - 1; i++)
                 lrc ^= body[i];
@@ -135,7 +140,7 @@ namespace ApexSerialEcr
             string text = json.ToString(Formatting.None);
             byte[] frame = new byte[text.Length + 6];
             frame[0] = 0x02;
-            frame[1] = 0x01;
+            frame[1] = protocol;
             frame[2] = (byte)(text.Length >> 8);
             frame[3] = (byte)(text.Length & 0xff);
             for (int i = 0; i < text.Length; i++)
@@ -143,7 +148,13 @@ namespace ApexSerialEcr
             frame[frame.Length - 2] = 0x03;
             for (int i = 1; i < frame.Length - 1; i++)
                 frame[frame.Length - 1] ^= frame[i];
-            port.Write(frame, 0, frame.Length);
+            int chunk = LineBaud > 0 ? 8 : frame.Length;
+            for (int i = 0; i < frame.Length; i += chunk)
+            {
+                port.Write(frame, i, Math.Min(chunk, frame.Length - i));
+                if (LineBaud > 0)
+                    Thread.Sleep(chunk * 10 * 1000 / LineBaud);
+            }
         }
 
         private static string Money(decimal amt)

@@ -588,9 +588,7 @@ namespace ApexSerialEcr
 
             byte[] asciiBytes = ApexUtils.StringToAsciiBytes(msgReq);
 
-            byte[] bytes = null;
-
-            bytes = PacketFraming(asciiBytes);
+            byte[] bytes = PacketFraming(asciiBytes);
             hexString = ApexUtils.ByteArrayToString(bytes);
 
             // Both buffers are emptied before writing, so anything the terminal sent earlier is
@@ -606,7 +604,6 @@ namespace ApexSerialEcr
             SendDebugTrace("ECR-->POS (REQ): " + logHexString);
             SendDebugTrace("                [" + ApexUtils.DisplayAscii(logHexString) + "]");
 
-            bool blnWaitAck = true;
             byte[] buffer = new byte[1024*10];
             int posLen = 0;
             int posOffset = 0;
@@ -615,8 +612,6 @@ namespace ApexSerialEcr
             {
                 // Wait for ACK
                 SendDebugTrace("POS-->ECR      : Waiting ACK...");
-
-                buffer = new byte[1024 * 10];
 
                 DateTime start = DateTime.Now;
                 // The ACK phase polls in 100 ms reads with 50 ms pauses and gives up after 3000
@@ -697,7 +692,6 @@ namespace ApexSerialEcr
                 {
                     hexString = ApexUtils.ByteArrayToString(buffer, posLen);
                     SendDebugTrace("POS-->ECR (ACK): " + hexString);
-                    blnWaitAck = false;
                     // The ACK byte is removed. If a response came in the same read, it is shifted
                     // to the start of the buffer; a whole frame there skips the wait for a
                     // response, and a partial one is read on below.
@@ -970,9 +964,6 @@ namespace ApexSerialEcr
             {
                 SendDebugTrace("POS-->ECR (RSP): " + x.Message);
                 setLastError("Response Exception: " + x.Message);
-            }
-            finally
-            {
             }
 
         } while (blnWaitResp);

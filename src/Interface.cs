@@ -119,7 +119,7 @@ namespace ApexSerialEcr
             ECR_INVALID_OPERATION = 3002
         }
 
-        private byte gInterfaceProtocol = (byte)0x01;
+        private byte gInterfaceProtocol = 0x01;
 
         private ComPortSettings gComConfig = null;
         private SerialPort SerialComPort = null;
@@ -138,7 +138,7 @@ namespace ApexSerialEcr
         public Interface(ComPortSettings comConfig, EcrConfig ecrConfig, PrinterConfig printerConfig)
         {
             setLastError("");
-            gInterfaceProtocol = (byte)0x01;
+            gInterfaceProtocol = 0x01;
             gComConfig = comConfig;
             gEcrConfig = ecrConfig;
             gPrinterConfig = printerConfig;
@@ -153,7 +153,7 @@ namespace ApexSerialEcr
             setLastError("");
             // Zero is never placed in a frame. It is replaced by 0x01, the same protocol the other
             // constructor uses.
-            gInterfaceProtocol = interfaceProtocolId == (byte)0x00 ? (byte)0x01 : interfaceProtocolId;
+            gInterfaceProtocol = interfaceProtocolId == 0x00 ? (byte)0x01 : interfaceProtocolId;
             gComConfig = comConfig;
             gEcrConfig = ecrConfig;
             gPrinterConfig = printerConfig;
@@ -554,7 +554,7 @@ namespace ApexSerialEcr
 
             // The LRC slot starts at zero because the XOR loop below also folds in this slot's own
             // position, and the loop stops one short of it.
-            retVal[4 + byteDataBlock.Length + 1] = (byte)0;
+            retVal[4 + byteDataBlock.Length + 1] = 0;
             // The XOR runs from the protocol byte through the ETX. The STX at index 0 and the LRC
             // itself are left out.
             for (int i = 1; i < retVal.Length - 1; i++)
@@ -1286,7 +1286,7 @@ namespace ApexSerialEcr
 
             // The amount must parse with decimal.TryParse under the current culture. On failure,
             // amt stays 0 and the request is not sent.
-            decimal amt = (decimal)0.0;
+            decimal amt = 0;
             if (String.IsNullOrEmpty(amount) || !decimal.TryParse(amount, out amt))
             {
                 setLastError("Invalid Amount [" + amount + "]");
@@ -1484,7 +1484,7 @@ namespace ApexSerialEcr
                     };
                 }
 
-                decimal amt = (decimal)0.0;
+                decimal amt = 0;
                 if (String.IsNullOrEmpty(amount) || !decimal.TryParse(amount, out amt))
                 {
                     setLastError("Invalid Amount [" + amount + "]");
@@ -1938,7 +1938,7 @@ namespace ApexSerialEcr
                     };
                 }
 
-                decimal amt = (decimal)0.0;
+                decimal amt = 0;
                 if (String.IsNullOrEmpty(amount) || !decimal.TryParse(amount, out amt))
                 {
                     setLastError("Invalid Amount [" + amount + "]");
@@ -2604,12 +2604,12 @@ namespace ApexSerialEcr
                         else if (i + 1 <= sbytes.Length)
                         {
                             c = sbytes[i];
-                            d = (byte)0;
+                            d = 0;
                         }
                         else
                         {
-                            c = (byte)0;
-                            d = (byte)0;
+                            c = 0;
+                            d = 0;
                         }
                         // Characters of 32 or less are used as raw values and not converted.
                         if (c > 32)
@@ -2897,7 +2897,7 @@ namespace ApexSerialEcr
             public EcrReq_Discount() : base(Ecr_Txns.DISCOUNT)
             {
                 curr = "";
-                amt = (decimal)0.0;
+                amt = 0;
                 inv = "";
             }
             public static EcrReq_Discount Deserialize(string josn)
@@ -3189,7 +3189,7 @@ namespace ApexSerialEcr
             public EcrReq_Sale() : base(Ecr_Txns.SALE)
             {
                 curr = "";
-                amt = (decimal)0.0;
+                amt = 0;
                 inv = "";
             }
             public static EcrReq_Sale Deserialize(string josn)
@@ -3416,7 +3416,7 @@ namespace ApexSerialEcr
             public EcrReq_Refund() : base(Ecr_Txns.REFUND)
             {
                 curr = "";
-                amt = (decimal)0.0;
+                amt = 0;
                 inv = "";
             }
             public static EcrReq_Refund Deserialize(string josn)

@@ -2550,11 +2550,9 @@ namespace ApexSerialEcr
                 // points keep only their low byte.
                 string rets = "";
 
-                string s = str;
-
-                for (int i = 0; i < s.Length; i++)
+                for (int i = 0; i < str.Length; i++)
                 {
-                    byte b = (byte)s[i];
+                    byte b = (byte)str[i];
                     rets += b.ToString("X").PadLeft(2, '0');
                 }
 
@@ -2692,9 +2690,8 @@ namespace ApexSerialEcr
                     // "1.235". ToString uses the current culture's decimal separator.
                     fmt = "0." + fmt.PadLeft(dp,'0');
                 }
-         
-                string formattedString = amt.ToString("" + fmt + "" + "");
-                return formattedString;
+
+                return amt.ToString(fmt);
             } //amountDecimalToString()
 
         } //class ApexUtils

@@ -2797,9 +2797,9 @@ namespace ApexSerialEcr
                 isOffline = false;
                 jsonData = "";
             }
-            public static EcrRsp_Common Deserialize(string josn)
+            public static EcrRsp_Common Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Common>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Common>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -2844,9 +2844,9 @@ namespace ApexSerialEcr
                 title = "";
                 text = "";
             }
-            public static new EcrRsp_MirroringMsg Deserialize(string josn)
+            public static new EcrRsp_MirroringMsg Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_MirroringMsg>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_MirroringMsg>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -2897,9 +2897,9 @@ namespace ApexSerialEcr
                 amt = 0;
                 inv = "";
             }
-            public static EcrReq_Discount Deserialize(string josn)
+            public static EcrReq_Discount Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_Discount>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_Discount>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -2957,9 +2957,9 @@ namespace ApexSerialEcr
                 disc_amt = 0;
                 disc_perc = 0;
             }
-            public static new EcrRsp_Discount Deserialize(string josn)
+            public static new EcrRsp_Discount Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Discount>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Discount>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3002,9 +3002,9 @@ namespace ApexSerialEcr
             {
                 curr = "";
             }
-            public static EcrReq_StartSession Deserialize(string josn)
+            public static EcrReq_StartSession Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_StartSession>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_StartSession>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3041,9 +3041,9 @@ namespace ApexSerialEcr
             public EcrRsp_StartSession()
             {
             }
-            public static new EcrRsp_StartSession Deserialize(string josn)
+            public static new EcrRsp_StartSession Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_StartSession>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_StartSession>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3099,9 +3099,9 @@ namespace ApexSerialEcr
                 chta = "";
                 exch = "";
             }
-            public static DccInfo Deserialize(string josn)
+            public static DccInfo Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<DccInfo>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<DccInfo>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3144,9 +3144,9 @@ namespace ApexSerialEcr
                 tvr = "";
                 appName = "";
             }
-            public static EmvInfo Deserialize(string josn)
+            public static EmvInfo Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EmvInfo>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EmvInfo>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3189,9 +3189,9 @@ namespace ApexSerialEcr
                 amt = 0;
                 inv = "";
             }
-            public static EcrReq_Sale Deserialize(string josn)
+            public static EcrReq_Sale Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_Sale>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_Sale>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3263,9 +3263,9 @@ namespace ApexSerialEcr
                 dcc = new DccInfo();
                 emv = new EmvInfo();
             }
-            public static new EcrRsp_Sale Deserialize(string josn)
+            public static new EcrRsp_Sale Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Sale>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Sale>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3309,9 +3309,9 @@ namespace ApexSerialEcr
             {
                 inv = "";
             }
-            public static EcrReq_Void Deserialize(string josn)
+            public static EcrReq_Void Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_Void>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_Void>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3367,9 +3367,9 @@ namespace ApexSerialEcr
                 rrn = "";
                 authCode = "";
             }
-            public static new EcrRsp_Void Deserialize(string josn)
+            public static new EcrRsp_Void Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Void>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Void>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3416,9 +3416,9 @@ namespace ApexSerialEcr
                 amt = 0;
                 inv = "";
             }
-            public static EcrReq_Refund Deserialize(string josn)
+            public static EcrReq_Refund Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_Refund>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_Refund>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3490,9 +3490,9 @@ namespace ApexSerialEcr
                 dcc = new DccInfo();
                 emv = new EmvInfo();
             }
-            public static new EcrRsp_Refund Deserialize(string josn)
+            public static new EcrRsp_Refund Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Refund>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Refund>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3536,9 +3536,9 @@ namespace ApexSerialEcr
             {
                 hostName = "";
             }
-            public static EcrReq_Settle Deserialize(string josn)
+            public static EcrReq_Settle Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_Settle>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_Settle>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3575,9 +3575,9 @@ namespace ApexSerialEcr
             public EcrRsp_Settle()
             {
             }
-            public static new EcrRsp_Settle Deserialize(string josn)
+            public static new EcrRsp_Settle Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_Settle>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_Settle>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3619,9 +3619,9 @@ namespace ApexSerialEcr
             {
                 curr = "";
             }
-            public static EcrReq_LastTxnStatus Deserialize(string josn)
+            public static EcrReq_LastTxnStatus Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrReq_LastTxnStatus>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrReq_LastTxnStatus>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),
@@ -3658,9 +3658,9 @@ namespace ApexSerialEcr
             public EcrRsp_LastTxnStatus()
             {
             }
-            public static new EcrRsp_LastTxnStatus Deserialize(string josn)
+            public static new EcrRsp_LastTxnStatus Deserialize(string json)
             {
-                return JsonConvert.DeserializeObject<EcrRsp_LastTxnStatus>(josn, new JsonSerializerSettings
+                return JsonConvert.DeserializeObject<EcrRsp_LastTxnStatus>(json, new JsonSerializerSettings
                 {
                     Converters = new List<JsonConverter> {
                         new StringEnumConverter(),

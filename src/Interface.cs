@@ -749,7 +749,6 @@ namespace ApexSerialEcr
             {
                 DateTime start;
                 int respTimeoutMs;
-                DateTime now;
 
                 // posLen is nonzero here only when the response arrived together with the ACK. A
                 // frame that does not end there (ETX second to last) is read on in the same buffer.
@@ -797,8 +796,7 @@ namespace ApexSerialEcr
                             }
                         } //if (posOffset > 0)
 
-                        now = DateTime.Now;
-                        TimeSpan t = now - start;
+                        TimeSpan t = DateTime.Now - start;
                         int ms = (int)t.TotalMilliseconds;
 
                         //Overall Timeout detection
